@@ -128,7 +128,7 @@ internal static class CloudLauncher
         // Duplicate paths are rejected without regard to case, since differently cased names on
         // Windows refer to the same file.
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var o in (IEnumerable<object>)m["files"])
+        foreach (var o in (System.Collections.IEnumerable)m["files"])
         {
             var f = Obj(o); var p = S(f, "path"); SafePath(p);
             // The hash must be lowercase hex, because Hash returns lowercase and the two are
@@ -152,7 +152,7 @@ internal static class CloudLauncher
             if (old.ContainsKey("sequence") && Convert.ToInt64(old["sequence"]) > Convert.ToInt64(Manifest["sequence"])) throw new Exception("拒絕自動降級到較舊版本。");
         }
         Files = new List<Dictionary<string, object>>();
-        foreach (var o in (IEnumerable<object>)Manifest["files"]) Files.Add(Obj(o));
+        foreach (var o in (System.Collections.IEnumerable)Manifest["files"]) Files.Add(Obj(o));
     }
     internal static string SafePath(string relative)
     {
@@ -164,11 +164,11 @@ internal static class CloudLauncher
         foreach (var part in relative.Split('/')) if (part == "." || part == ".." || part.Length == 0 || part.TrimEnd(' ', '.') != part) throw new Exception("無效的更新路徑。");
         var target = Path.GetFullPath(Path.Combine(Root, relative.Replace('/', Path.DirectorySeparatorChar)));
         // Second guard after normalisation: the full path must stay inside Root.
-        if (!target.StartsWith(Path.GetFullPath(Root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new Exception("更新路徑超出遊戲目錄。");
+        if (!target.StartsWith(Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception("更新路徑超出遊戲目錄。");
         var rootPath = Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar);
         // Walks from the target up to Root and refuses any existing component that is a reparse
         // point. This stops a junction or symlink from redirecting writes outside the game folder.
-        for (var current = target; !string.IsNullOrEmpty(current) && (current.StartsWith(rootPath + "\\", StringComparison.OrdinalIgnoreCase) || string.Equals(current, rootPath, StringComparison.OrdinalIgnoreCase)); current = Path.GetDirectoryName(current))
+        for (var current = target; !string.IsNullOrEmpty(current) && (current.StartsWith(rootPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || string.Equals(current, rootPath, StringComparison.OrdinalIgnoreCase)); current = Path.GetDirectoryName(current))
             if ((Directory.Exists(current) || File.Exists(current)) && (File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new Exception("遊戲路徑不可使用連結。");
         return target;
     }
@@ -236,7 +236,7 @@ internal static class CloudLauncher
             {
                 if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0) throw new Exception("遊戲檔案不可使用連結。");
                 var ext = Path.GetExtension(file).ToLowerInvariant();
-                var relative = file.Substring(clientRoot.Length).TrimStart('\\').Replace('\\', '/');
+                var relative = file.Substring(clientRoot.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/');
                 // Config, log and dump files may exist unlisted, but only directly in client/.
                 bool volatileFile = relative.IndexOf('/') < 0 && (relative.Equals("game.cfg", StringComparison.OrdinalIgnoreCase) || relative.Equals("log.txt", StringComparison.OrdinalIgnoreCase) || ext == ".log" || ext == ".dmp");
                 bool screenshot = (relative.StartsWith("ScreenShot/", StringComparison.OrdinalIgnoreCase) || relative.StartsWith("Screenshot/", StringComparison.OrdinalIgnoreCase)) && (ext == ".bmp" || ext == ".png" || ext == ".jpg");
@@ -424,7 +424,7 @@ internal static class CloudLauncher
             if (args.Length == 2 && args[0] == "--verify-local") {
                 Manifest = ReadSigned(File.ReadAllBytes(args[1]));
                 Files = new List<Dictionary<string, object>>();
-                foreach (var o in (IEnumerable<object>)Manifest["files"]) Files.Add(Obj(o));
+                foreach (var o in (System.Collections.IEnumerable)Manifest["files"]) Files.Add(Obj(o));
                 foreach (var f in Files) if (!Match(f)) throw new Exception("integrity_failed");
                 VerifyExtras();
                 return 0;
