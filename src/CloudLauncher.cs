@@ -17,7 +17,7 @@ internal static class CloudLauncher
     /// RSA public key for every signed envelope, both server.json and the manifest. A payload only
     /// counts if it verifies against this key.
     /// </summary>
-    private const string PublicKey = "<RSAKeyValue><Modulus>gjriSq0Hjk7g+muixtYb9tFZpNO4uVW8NW9PHA2y4VZZWxX9TxUCpJ4GUESFwQ1wE+3qJw+RAagqDEos9JtdlVXYy/r4cKh9sQnfl2aHfvvU1amrdEgmhHw6gBdH+TlK5G3+ggmV91Pzozi4oJxzDGBw0q6Fx6r+T8H8KXHybpWcyMQoU0KODxdzUR6R5nTtOHi8jWTtvq/b1I0yyDwn4hPI4/Eb0U7Mjd6bW6Bne+4fqGIRuTrl3Xmpkwq8sr/P3aQGxegZLy5ljl4mjQfVrTreXDHIIxohtnS/lFnG8Gr+p2WYa6tKZnXEVupb6b+MhgmGrgEKH1nWg6kHScrx27kKsCEORXE24N9VRPFY5B8Y+bAj7L4iw2ugRQPqcIQSNqEonXu5wI0Dl4wpefEqzSNeVY+7+7mZxJ+6CaiHLLnb1eSNB9ZKHG4vVaFRXBp68up+sRzK/e9EnoRf4bE8NeGEbFog5V3gnopxJL17AvS3wbPGkZ/skYs5QSb5KRar</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+    private const string PublicKey = "<RSAKeyValue><Modulus>qUKwU4AmRphSU6dmq8ZbFYw5IiNLnERvHNIQRjYva6jOxt4UW2XI25RVoOUhsQoeFr5X1kLWzUmMBNqgCuEqgbPSesdS8Gp49hUtkJTqSGu2oaAAr+/SUOVrvuncgkno5zNcYTNtpKxd3jBsum4sBFhfsI+n+0dmHtSCGARVTVSMFLGE1MEKMpeEVaXUK2OonwDtmziwYPz5T5ftBZtXCa+0pTRlTIieC4d+j/TM3H0Ks256Nf7XMVKsP4TQfWeCx/k3MWm/igQujSDUy/kfrgmVc4jR+ZObna+bX7orxhYgdTrgUJaJkE1bSKvWR0Q5ngzGnAaSWLau4AaXu7Q00qAnwXxfiyesXrKYobhk5NI5xRwyvGhArzUww0CX4g6ABkq1dD8c4JFdRR/4qfU9iOSicr2/VDUC6v6qu/xM8CnRbi5mqNjR4nsfezxmcVKorWSZNLaLjglCUjVs9/ugzODBjwhsvmHXXyQkQ/v9W1qziNCIUfzVe6bAwckBgtYD</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
     private static string Root = AppDomain.CurrentDomain.BaseDirectory;
     private static Uri BaseUrl;
     /// <summary>
