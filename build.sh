@@ -10,7 +10,7 @@ mcs -nologo -r:System.Web.Extensions -out:out/stubs/Publisher.exe stubs/Publishe
 rm -rf out/release && cp -r stubs/release out/release
 mcs -nologo -out:out/release/client/FreeStyle.exe stubs/GameClient.cs
 if [ ! -f out/cert.pfx ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost -addext subjectAltName=DNS:localhost -keyout out/cert.key -out out/cert.pem 2>/dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=localhost/OU=stand-in $(date +%s%N)" -addext subjectAltName=DNS:localhost -keyout out/cert.key -out out/cert.pem 2>/dev/null
   openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in out/cert.pem -inkey out/cert.key -passout pass:stand-in -out out/cert.pfx
 fi
 cert-sync --user out/cert.pem >/dev/null

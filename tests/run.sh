@@ -8,8 +8,10 @@ bash build.sh || exit 1
 work=$(mktemp -d); port=18443; passed=0; failed=0
 mono out/stubs/Publisher.exe release out/release 1 sample-1 $port out/cert.pfx stand-in > "$work/publisher.log" 2>&1 & server=$!
 trap 'kill $server; rm -rf "$work"' EXIT
-until (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null; do sleep 0.2; done
 
+# Runs its command until it succeeds, for 30 seconds at most.
+wait_for() { for i in $(seq 150); do "$@" 2>/dev/null && return 0; sleep 0.2; done; return 1; }
+wait_for bash -c "exec 3<>/dev/tcp/127.0.0.1/$port" || exit 1
 launcher() { rm -f out/launcher-cli-error.json; mono out/FreeStyle2006.exe "$@" 2>/dev/null; }
 fails() { if "$@"; then return 1; fi; }
 reason() { grep -q "$1" out/launcher-cli-error.json; }
@@ -23,12 +25,11 @@ exe=$(row client/FreeStyle.exe)
 window() {
   mkdir -p "$1" && cp out/FreeStyle2006.exe out/FreeStyle2006.exe.config out/release/server.json "$1/"
   mono "$1/FreeStyle2006.exe" &
-  for i in $(seq 150); do [ -f "$1/installed-release.json" ] && break; sleep 0.2; done
-  sleep 1; xdotool windowfocus --sync "$(xdotool search --sync --name 'FreeStyle 2006' | head -1)"
+  wait_for test -f "$1/installed-release.json"
+  sleep 1; timeout 30 xdotool windowfocus --sync "$(timeout 30 xdotool search --sync --name "FreeStyle 2006" | head -1)"
 }
 # Types the account and password, then presses the button $3 Tabs past the password box.
 act() { xdotool type --delay 30 "$1"; xdotool key Tab; xdotool type --delay 30 "$2"; for i in $(seq "$3"); do xdotool key Tab; done; xdotool key space; }
-wait_for() { for i in $(seq 100); do [ -f "$1" ] && return 0; sleep 0.2; done; return 1; }
 
 test_verify_endpoint() {
   launcher --verify-endpoint out/release/server.json "$work/url"
@@ -75,9 +76,9 @@ test_window_update() {
 }
 test_register_then_log_in_and_start() {
   window "$work/register"; act alice_1 secret 2
-  until grep -q 'POST /api/register' "$work/publisher.log"; do sleep 0.2; done; pkill -f "$work/register/"
+  wait_for grep -q 'POST /api/register' "$work/publisher.log"; pkill -f "$work/register/"
   window "$work/play"; act alice_1 secret 1
-  wait_for "$work/play/client/log.txt"
+  wait_for test -f "$work/play/client/log.txt"
   grep -Eqx '0,alice_1,0,[0-9]+,0,127\.0\.0\.1,7000,0,[0-9a-f-]{36}' "$work/play/client/log.txt"
 }
 logins() { grep -c 'POST /api/login' "$work/publisher.log" || :; }
