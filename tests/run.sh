@@ -64,9 +64,16 @@ test_verify_local() {
   echo changed >> "$game/client/Sound Pack/bgm.txt"; fails mono "$game/FreeStyle2006.exe" --verify-local out/release/manifest.json 2>/dev/null
   grep -q integrity_failed "$game/launcher-cli-error.json"
 }
-test_self_update_refusals() {
+test_self_update() {
   fails launcher --self-update 1 "$work/Other.exe"; reason 'invalid launcher target'
-  fails launcher --self-update 1 "$work/FreeStyle2006.exe"; reason 'outside the owned staging directory'
+  # A release that names a launcher with another hash: the window stages that copy, starts it and
+  # closes. On Mono the copy's main module is the runtime, so it refuses as outside its staging folder.
+  cp -r out/release "$work/next" && cp out/FreeStyle2006.exe "$work/next/"
+  mono out/stubs/Publisher.exe release "$work/next" 2 sample-2 $((port + 1)) out/cert.pfx stand-in > /dev/null 2>&1 &
+  wait_for bash -c "exec 3<>/dev/tcp/127.0.0.1/$((port + 1))"
+  mkdir "$work/self" && cp out/FreeStyle2006.exe out/FreeStyle2006.exe.config "$work/next/server.json" "$work/self/"
+  timeout 60 mono "$work/self/FreeStyle2006.exe"
+  wait_for bash -c "grep -q 'outside the owned staging directory' '$work'/self/.update/*/launcher-cli-error.json"
 }
 test_window_update() {
   window "$work/update"
@@ -90,7 +97,7 @@ test_bad_account_name_starts_nothing() {
 
 for name in $(declare -F | awk '$3 ~ /^test_/ { print $3 }'); do
   ( set -e; $name ) > "$work/out.log" 2>&1; rc=$?
-  pkill -f "mono $work/"
+  pkill -f "$work/"
   if [ $rc = 0 ]; then passed=$((passed + 1)); echo "ok   ${name#test_}"; else failed=$((failed + 1)); echo "FAIL ${name#test_}"; cat "$work/out.log"; fi
 done
 echo "$passed passed, $failed failed"
