@@ -50,7 +50,7 @@ test_manifest_rules() {
   refused 無效的更新路徑 "$exe,$(row 'client\\a.txt')"
   refused 無效的更新路徑 "$exe,$(row client/a.txt.)"
   refused 版本檔案清單無效 "$exe,$(row client/a.txt),$(row client/A.TXT)"
-  refused 版本檔案清單無效 "$exe,$(row client/a.txt "$(printf '%064d' 0 | tr 0 A)")"
+  refused 版本檔案清單無效 "$exe,$(row client/a.txt "${hash//0/A}")"
   refused 版本缺少遊戲執行檔 "$(row client/a.txt)"
   refused 版本格式不支援 "$exe" 1 2
   refused 版本序號無效 "$exe" 0
